@@ -55,11 +55,11 @@ def result(cursor):
 
 def rpc(data):
     """sp_executesql: the statement, its declarations, then named NVARCHAR parameters."""
-    pos = struct.unpack_from('<I', data)[0]
+    pos = struct.unpack_from('<I', data)[0]  # past ALL_HEADERS, the procedure's name or id, and its flags
     name_length = struct.unpack_from('<H', data, pos)[0]
     pos += 2 + (2 if name_length == 0xFFFF else 2 * name_length) + 2
     names, values = [], []
-    while pos < len(data):
+    while pos < len(data):  # each parameter: name, status, type, max length, collation, value
         names.append(data[pos + 1:pos + 1 + 2 * data[pos]].decode('utf-16-le').lstrip('@'))
         pos += 1 + 2 * data[pos] + 1
         kind, size = struct.unpack_from('<BH', data, pos)
