@@ -7,6 +7,7 @@ import os, socketserver, sqlite3, struct, sys
 
 SCHEMA = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'src', 'adaptive_card_queue.sql')
 PACKET = 4096
+PLP_NULL = b'\xff' * 8
 COLLATION = b'\x09\x04\xd0\x00\x34'
 # PRELOGIN answer: VERSION at offset 11 (6 bytes), ENCRYPTION at 17 (1 byte: not supported).
 PRELOGIN = bytes([0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 14, 0, 0, 0, 0, 0, 2])
@@ -38,7 +39,7 @@ def error(message):
 def plp(value):
     """A value of an NVARCHAR(MAX) column, in one chunk; None stays NULL."""
     if value is None:
-        return b'\xff' * 8
+        return PLP_NULL
     data = str(value).encode('utf-16-le')
     return struct.pack('<Q', len(data)) + (struct.pack('<I', len(data)) + data if data else b'') + bytes(4)
 
@@ -67,18 +68,20 @@ def rpc(data):
             raise ValueError('only NVARCHAR parameters are taken, not type 0x%02X' % kind)
         pos += 8
         if size == 0xFFFF:  # NVARCHAR(MAX): a total length, then chunks up to one of length 0
-            raw = None if data[pos:pos + 8] == b'\xff' * 8 else b''
+            raw = None if data[pos:pos + 8] == PLP_NULL else b''
             pos += 8
             while raw is not None:
                 chunk = struct.unpack_from('<I', data, pos)[0]
-                raw, pos = raw + data[pos + 4:pos + 4 + chunk], pos + 4 + chunk
+                pos += 4
                 if not chunk:
                     break
-            values.append(None if raw is None else raw.decode('utf-16-le'))
+                raw, pos = raw + data[pos:pos + chunk], pos + chunk
         else:
             length = struct.unpack_from('<H', data, pos)[0]
-            pos += 2 + (0 if length == 0xFFFF else length)
-            values.append(None if length == 0xFFFF else data[pos - length:pos].decode('utf-16-le'))
+            pos += 2
+            raw = None if length == 0xFFFF else data[pos:pos + length]
+            pos += len(raw or b'')
+        values.append(None if raw is None else raw.decode('utf-16-le'))
     return values[0], dict(zip(names[2:], values[2:]))
 
 
