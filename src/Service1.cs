@@ -21,6 +21,7 @@ namespace actionableService
     {
         private System.Timers.Timer timer = new System.Timers.Timer();
         private System.ComponentModel.IContainer components = null;
+        private readonly object tickLock = new object();
         public Service1()
         {
             InitializeComponent();
@@ -69,8 +70,7 @@ namespace actionableService
                 }
                 WriteToFile("Config File readed without any Erros!.");
                 String MailItDetails = GetEmailItDetails(connectionString);
-                // An empty string means either no rows or a query failure, since GetEmailItDetails
-                // returns "" in both cases.
+                // An empty string means no rows; a query failure is thrown to the catch below.
                 if (MailItDetails != "")
                 {
                     int i = 0;
@@ -104,15 +104,13 @@ namespace actionableService
             }
             catch (Exception e)
             {
-                // Exceptions here are swallowed without logging, so config or parse failures leave
-                // no trace in the log file.
-                String er = e.Message;
+                WriteToFile("Error in sending the queued mails ==> " + e.Message);
             }
         }
 
         /// <summary>
-        /// Returns pending rows (status 'F') as a JSON array, or "" when there are none or on any
-        /// error.
+        /// Returns pending rows (status 'F') as a JSON array, or "" when there are none; errors are
+        /// thrown to the caller.
         /// </summary>
         private static string GetEmailItDetails(string connectionString)
         {
@@ -137,7 +135,7 @@ namespace actionableService
             catch (Exception e)
             {
                 String er = e.Message;
-                return "";
+                throw;
             }
         }
 
@@ -149,28 +147,31 @@ namespace actionableService
             request.Method = "POST";
             request.Headers.Add("Authorization1", "Basic " + accessToken);
             request.ContentType = "application/json";
-            
-            JObject body = new JObject();
-            body["mailId"] = from_address ?? string.Empty;
-            body["mailSubject"] = MailBody ?? string.Empty;
-            body["guid"] = RequestId ?? string.Empty;
-            // A whitespace-only value exactly matching this literal, or null, omits
-            // additionalInfo; any other text must be valid JSON or JToken.Parse throws out of this
-            // method.
-            if (!(additionalDetails == "\r\n       \r\n    " || additionalDetails == null))
-            {
-                body["additionalInfo"] = JToken.Parse(additionalDetails);
-            }
-            content = body.ToString(Newtonsoft.Json.Formatting.None);
-            Byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(content);
-            // ContentLength must be set before the request stream is opened and must equal the
-            // byte count, not the character count.
-            request.ContentLength = byteArray.Length;
-            Stream dataStream = request.GetRequestStream();
-            dataStream.Write(byteArray, 0, byteArray.Length);
 
             try
             {
+                JObject body = new JObject();
+                body["mailId"] = from_address ?? string.Empty;
+                body["mailSubject"] = MailBody ?? string.Empty;
+                body["guid"] = RequestId ?? string.Empty;
+                // A whitespace-only value exactly matching this literal, or null, omits
+                // additionalInfo; any other text must be valid JSON, else the catch below logs the
+                // row's error.
+                if (!(additionalDetails == "\r\n       \r\n    " || additionalDetails == null))
+                {
+                    body["additionalInfo"] = JToken.Parse(additionalDetails);
+                }
+                content = body.ToString(Newtonsoft.Json.Formatting.None);
+                Byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(content);
+                // ContentLength must be set before the request stream is opened and must equal the
+                // byte count, not the character count.
+                request.ContentLength = byteArray.Length;
+                Stream dataStream = request.GetRequestStream();
+                using (dataStream)
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                }
+
                 using (WebResponse Apiresponse = request.GetResponse())
                 {
                     dataStream = Apiresponse.GetResponseStream();
@@ -193,12 +194,23 @@ namespace actionableService
 
         /// <summary>
         /// Timer callbacks run on pool threads; Wait blocks that thread until the whole batch is
-        /// sent, and a slow batch can overlap the next tick.
+        /// sent, and a tick that comes while a batch is still running is skipped.
         /// </summary>
         private void OnElapsedTime(object source, ElapsedEventArgs e)
         {
-            WriteToFile("Service is recalled at " + DateTime.Now);
-            SendMessageAsync().Wait();
+            if (!System.Threading.Monitor.TryEnter(tickLock))
+            {
+                return;
+            }
+            try
+            {
+                WriteToFile("Service is recalled at " + DateTime.Now);
+                SendMessageAsync().Wait();
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(tickLock);
+            }
         }
 
         protected override void OnStop()

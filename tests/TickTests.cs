@@ -3,7 +3,10 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -49,9 +52,9 @@ namespace actionableService.Tests
             return process;
         }
 
-        void Configure(string token)
+        void Configure(string token, string database = null)
         {
-            File.WriteAllText(Path.Combine(Dir, "card_config.xml"), "<config><connectionstring>" + connectionString +
+            File.WriteAllText(Path.Combine(Dir, "card_config.xml"), "<config><connectionstring>" + (database ?? connectionString) +
                 "</connectionstring><internalUrl>http://127.0.0.1:" + apiPort + "</internalUrl><accessToken>" + token + "</accessToken></config>");
         }
 
@@ -70,9 +73,9 @@ namespace actionableService.Tests
             }
         }
 
-        string Tick()
+        string Tick(Service1 service = null)
         {
-            return ServiceTests.Logged(() => ServiceTests.Call(new Service1(), "OnElapsedTime", null, null));
+            return ServiceTests.Logged(() => ServiceTests.Call(service ?? new Service1(), "OnElapsedTime", null, null));
         }
 
         JObject[] Outbox()
@@ -117,6 +120,51 @@ namespace actionableService.Tests
 
             Assert.Equal(2, Regex.Matches(log, "Error in Api consumption ==>").Count);
             Assert.Empty(Outbox());
+        }
+
+        [Fact]
+        public void RowWithBadDetailsIsLoggedAndTheNextIsSent()
+        {
+            Queue("r1", "F", "not json");
+            Queue("r2", "F");
+
+            string log = Tick();
+
+            Assert.Single(Regex.Matches(log, "Error in Api consumption ==>"));
+            Assert.Equal(new[] { "r2" }, Outbox().Select(card => (string)card["guid"]));
+        }
+
+        [Fact]
+        public void FailureBeforeSendingIsLogged()
+        {
+            File.Delete(Path.Combine(Dir, "card_config.xml"));
+            Assert.Contains("Error in sending the queued mails ==>", Tick());
+
+            Configure("token");
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand("DROP TABLE adaptive_card_queue", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+            string log = Tick();
+            Assert.Contains("Error in sending the queued mails ==>", log);
+            Assert.DoesNotContain("No Mails", log);
+        }
+
+        [Fact]
+        public void TickWhileABatchRunsIsSkipped()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Configure("token", "Server=127.0.0.1," + ((IPEndPoint)silent.LocalEndpoint).Port + ";Encrypt=false;Connect Timeout=3");
+            var service = new Service1();
+            Task running = Task.Run(() => Tick(service));
+            System.Threading.Thread.Sleep(500);
+
+            Assert.DoesNotContain("Service is recalled", Tick(service));
+            running.Wait();
+            silent.Stop();
         }
     }
 }
