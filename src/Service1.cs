@@ -127,7 +127,7 @@ namespace actionableService
                     {
                         DataTable dt = new DataTable();
                         dt.Load(rdr);
-                        response = Newtonsoft.Json.JsonConvert.SerializeObject(dt).ToString();
+                        response = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
                     }
                     return response;
                 }
@@ -220,7 +220,7 @@ namespace actionableService
 
         public void WriteToFile(string Message)
         {
-            string mess = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " ==> ";
+            string mess = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " ==> ";
             string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
             if (!Directory.Exists(path))
             {
