@@ -114,28 +114,20 @@ namespace actionableService
         /// </summary>
         private static string GetEmailItDetails(string connectionString)
         {
-            try
+            String response = "";
+            string selectsql = "SELECT request_id,from_address,subject,additionalDetails FROM adaptive_card_queue WHERE status = 'F'";
+            using (SqlConnection myConnection = new SqlConnection(connectionString))
             {
-                String response = "";
-                string selectsql = "SELECT request_id,from_address,subject,additionalDetails FROM adaptive_card_queue WHERE status = 'F'";
-                using (SqlConnection myConnection = new SqlConnection(connectionString))
+                myConnection.Open();
+                SqlCommand myCommand = new SqlCommand(selectsql, myConnection);
+                SqlDataReader rdr = myCommand.ExecuteReader();
+                if (rdr.HasRows)
                 {
-                    myConnection.Open();
-                    SqlCommand myCommand = new SqlCommand(selectsql, myConnection);
-                    SqlDataReader rdr = myCommand.ExecuteReader();
-                    if (rdr.HasRows)
-                    {
-                        DataTable dt = new DataTable();
-                        dt.Load(rdr);
-                        response = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
-                    }
-                    return response;
+                    DataTable dt = new DataTable();
+                    dt.Load(rdr);
+                    response = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
                 }
-            }
-            catch (Exception e)
-            {
-                String er = e.Message;
-                throw;
+                return response;
             }
         }
 
