@@ -91,8 +91,8 @@ namespace actionableService
                         string additionalDetails = (string)MailItjObject.SelectToken("additionalDetails");
                         WriteToFile("Api Consumption initiated");
                         // Requests are sent one at a time in row order; a failure in one is logged
-                        // inside sendMailSync and the loop continues.
-                        await sendMailSync(RequestId, from_address, MailBody, InternalUrl, additionalDetails, accessToken);
+                        // inside SendMailAsync and the loop continues.
+                        await SendMailAsync(RequestId, from_address, MailBody, InternalUrl, additionalDetails, accessToken);
                         i = i + 1;
                     }
                 }
@@ -131,7 +131,7 @@ namespace actionableService
             }
         }
 
-        private async Task sendMailSync(String RequestId, String from_address, String MailBody, String InternalUrl, String additionalDetails, String accessToken)
+        private async Task SendMailAsync(String RequestId, String from_address, String MailBody, String InternalUrl, String additionalDetails, String accessToken)
         {
             string content = string.Empty;
             // The path is appended directly, so InternalUrl should not end with a slash.
