@@ -30,10 +30,9 @@ namespace actionableService
         protected override void OnStart(string[] args)
         {
             WriteToFile("Service is started at " + DateTime.Now);
-            // Handler is attached on every start; it is never detached in OnStop, so the timer
-            // keeps its default AutoReset and fires repeatedly.
+            // Handler is attached on every start and never detached in OnStop; the timer keeps
+            // its default AutoReset, so it fires repeatedly.
             timer.Elapsed += new ElapsedEventHandler(OnElapsedTime);
-            // 120000 ms = 2 minutes between polls.
             timer.Interval = 120000; //Service will run after every 2 mins - 120000
             timer.Enabled = true;
         }
